@@ -80,13 +80,7 @@ namespace Footprints.src.configs
             PlayerFootprintsSync.serverChannel
                 .BroadcastPacket(new PlayerFootprintsSync.NetworkApiConfigAffectPlayerMsg { value = Core.ConfigServer.AffectPlayer });
 
-            ServerConfigsSync.serverChannel.BroadcastPacket(new ServerConfigsSync.NetworkApiConfigServerSync
-            {
-                BroadcastServerConfigs = Core.ConfigServer.BroadcastServerConfigs,
-                PlayerFootprintLifespan = Core.ConfigServer.PlayerFootprintLifespan,
-                AnimalFootprintLifespan = Core.ConfigServer.AnimalFootprintLifespan,
-                SurfaceMaterials = Core.ConfigServer.SurfaceMaterials
-            });
+            ServerConfigsSync.serverChannel.BroadcastPacket(ServerConfigsSync.FromConfig(Core.ConfigServer));
         }
     }
 }

@@ -3,6 +3,7 @@
  * OnServerReceivedConfig fills it from the current server config and broadcasts it after an admin
  * change. The numbered ProtoMember tags fix each field's position on the wire.
  */
+using Footprints.src.Config;
 using ProtoBuf;
 using System.Collections.Generic;
 using Vintagestory.API.Server;
@@ -26,5 +27,13 @@ namespace Footprints.src.configs
             [ProtoMember(4)]
             public List<string> SurfaceMaterials;
         }
+
+        public static NetworkApiConfigServerSync FromConfig(ConfigServer config) => new()
+        {
+            BroadcastServerConfigs = config.BroadcastServerConfigs,
+            PlayerFootprintLifespan = config.PlayerFootprintLifespan,
+            AnimalFootprintLifespan = config.AnimalFootprintLifespan,
+            SurfaceMaterials = config.SurfaceMaterials
+        };
     }
 }
