@@ -18,7 +18,7 @@ using Vintagestory.API.MathTools;
 
 namespace Footprints.src.behaviors.client
 {
-    public class PlayerFootprintTracker
+    public partial class PlayerFootprintTracker
     {
         private readonly ICoreClientAPI capi;
         private readonly FootprintRenderer renderer;
@@ -92,24 +92,6 @@ namespace Footprints.src.behaviors.client
             }
         }
 
-        private void TryAttachToPlayer(EntityPlayer ep)
-        {
-            if (ep == null) return;
-            if (!attachedPlayers.Add(ep.PlayerUID)) return;
-
-            ep.OnFootStep += () => OnFootStep(ep);
-            ep.OnImpact += (double velocity) => _OnImpact(velocity, ep);
-        }
-
-        private void TryDetachFromPlayer(EntityPlayer ep)
-        {
-            if (ep == null) return;
-            if (!attachedPlayers.Remove(ep.PlayerUID)) return;
-
-            ep.OnFootStep -= () => OnFootStep(ep);
-            ep.OnImpact -= (double velocity) => _OnImpact(velocity, ep);
-        }
-
         private void _OnImpact(double velocity, EntityPlayer player)
         {
             // Only downward impacts count, and the speed is negated to a positive size. Example:
@@ -176,7 +158,7 @@ namespace Footprints.src.behaviors.client
                 {
                     int index = Footprints.src.managers.rendering.UVCoordStorage.GetInitTextureIndex(playerTexture, Core.ConfigClient.LowResolution);
 
-                    props = Footprint.GetGroundedPos(pos, yaw, StepOffset, leftNext, playerTexture, index);
+                    props = Footprint.GetGroundedPos(newPos, yaw, StepOffset, leftNext, playerTexture, index);
 
                     // If the second print would land within about 0.14 blocks of the first
                     // (squared distance below 0.02), its side flag is flipped again and its
@@ -193,10 +175,10 @@ namespace Footprints.src.behaviors.client
                         newPos.X += adjustableStepOffset * MathF.Sin(newOffset);
                         newPos.Z += adjustableStepOffset * MathF.Cos(newOffset);
 
-                        props = Footprint.GetGroundedPos(pos, yaw, StepOffset, leftNext, playerTexture, index);
+                        props = Footprint.GetGroundedPos(newPos, yaw, StepOffset, leftNext, playerTexture, index);
                     }
 
-                    last = renderer.AddFootprint(player, props, yawDeg, true, dualLeft, 1f, playerTexture, index);
+                    last = renderer.AddFootprint(player, props, yawDeg, true, dualLeft, 1f, playerTexture, index, 1f);
                 }
 
                 else
@@ -204,7 +186,7 @@ namespace Footprints.src.behaviors.client
                     int index = Footprints.src.managers.rendering.UVCoordStorage.GetInitTextureIndex(playerTexture, Core.ConfigClient.LowResolution);
                     prevGrounded = Footprint.GetGroundedPos(pos, yaw, StepOffset, leftNext, playerTexture, index);
 
-                    last = renderer.AddFootprint(player, prevGrounded, yawDeg, true, dualLeft, 1f, playerTexture, index);
+                    last = renderer.AddFootprint(player, prevGrounded, yawDeg, true, dualLeft, 1f, playerTexture, index, 1f);
                 }
 
                 // leftNext flips after each placed print, so a dual step that places both prints
@@ -218,26 +200,6 @@ namespace Footprints.src.behaviors.client
             // Returns the last placement's result, which is null when that placement failed or
             // when any check rejected the step.
             return last;
-        }
-
-
-        public void Dispose()
-        {
-            foreach (var playerId in attachedPlayers)
-            {
-                try
-                {
-                    if (capi.World.PlayerByUid(playerId) is EntityPlayer player)
-                    {
-                        player.OnFootStep -= () => OnFootStep(player);
-                        player.OnImpact -= (velocity) => _OnImpact(velocity, player);
-                    }
-                }
-                catch (Exception) { /* Ignore disposal errors */ }
-            }
-
-            // Stops the LOD manager processing started in the delayed setup.
-            lodManager.StopFootprintProcessing();
         }
     }
 }

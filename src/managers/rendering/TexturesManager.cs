@@ -114,7 +114,7 @@ namespace Footprints.src.managers.rendering
         internal static string GetPlayerTexture(EntityPlayer player)
         {
             // The custom-prints config flag overrides every mapping.
-            if (Core.ConfigClient.CustomPlayerPrints) return "playerCustom";
+            if (Core.ConfigClient.CustomPlayerPrints) return "playercustom";
 
             // Mod mappings take priority
             foreach (var mapping in PlayerModMappings)
