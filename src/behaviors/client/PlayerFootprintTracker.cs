@@ -158,7 +158,7 @@ namespace Footprints.src.behaviors.client
                 {
                     int index = Footprints.src.managers.rendering.UVCoordStorage.GetInitTextureIndex(playerTexture, Core.ConfigClient.LowResolution);
 
-                    props = Footprint.GetGroundedPos(newPos, yaw, StepOffset, leftNext, playerTexture, index);
+                    props = Footprint.GetGroundedPos(pos, yaw, StepOffset, leftNext, playerTexture, index);
 
                     // If the second print would land within about 0.14 blocks of the first
                     // (squared distance below 0.02), its side flag is flipped again and its
