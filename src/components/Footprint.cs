@@ -33,8 +33,6 @@ namespace components.Footprints
         public int TextureIndex { get; }
         public bool LeftFoot { get; }
         public bool IsForPlayer { get; }
-        public float Intensity { get; }
-        public bool IsInRenderArea { get; }
         public float SinYaw { get; }
         public float CosYaw { get; }
         public float Size { get; set; } = 1f;
@@ -48,9 +46,7 @@ namespace components.Footprints
             Position = pos;
             IsForPlayer = isForPlayer;
             LeftFoot = leftFoot;
-            Intensity = intensity;
             Texture = texture;
-            IsInRenderArea = isInRenderArea;
             TextureIndex = textureIndex;
             SinYaw = MathF.Sin(yawDeg * GameMath.DEG2RAD);
             CosYaw = MathF.Cos(yawDeg * GameMath.DEG2RAD);

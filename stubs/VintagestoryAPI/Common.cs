@@ -15,7 +15,6 @@ namespace Vintagestory.API.Common
     public static class EnumAppSideExtensions
     {
         public static bool IsClient(this EnumAppSide side) => side == EnumAppSide.Client;
-        public static bool IsServer(this EnumAppSide side) => side == EnumAppSide.Server;
     }
 
     /// <summary>
@@ -76,7 +75,6 @@ namespace Vintagestory.API.Common
 
     public interface IWorldAccessor
     {
-        EnumAppSide Side { get; }
         List<EntityProperties> EntityTypes { get; }
         IBlockAccessor BlockAccessor { get; }
         long ElapsedMilliseconds { get; }

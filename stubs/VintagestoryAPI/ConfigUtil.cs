@@ -6,7 +6,6 @@ namespace Vintagestory.API.Config
 {
     public static class GlobalConstants
     {
-        public const int GeneralChatGroup = 0;
         public const int CurrentChatGroup = -1;
     }
 }

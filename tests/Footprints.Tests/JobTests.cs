@@ -135,9 +135,7 @@ public class JobTests
     public void WalkingAnimalLeavesAlternatingPrintsSpacedByItsStep()
     {
         using var g = new ModGame();
-        var wolf = g.Game.SpawnEntity("game:wolf", new Vec3d(6.5, 1, -4.5));
-        wolf.AnimManager.StartAnimation("walk");
-        g.Game.SetMotion(wolf, -0.01, 0);
+        g.WalkingAnimal("game:wolf", -4.5);
         g.Game.Run(12);
 
         var prints = g.Prints;

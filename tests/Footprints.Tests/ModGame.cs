@@ -4,6 +4,7 @@
 using System.Reflection;
 using components.Footprints;
 using Footprints;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
 using Vintagestory.StandIn;
 
@@ -69,6 +70,19 @@ public sealed class ModGame : IDisposable
             Game.WalkPlayer(Player, 0, dz);
             Game.Run(0.3);
         }
+    }
+
+    /// <summary>
+    /// Spawns an animal at x 6.5 that walks west at 0.6 blocks a second, and returns the
+    /// server's copy.
+    /// </summary>
+    public Entity WalkingAnimal(string code, double z, int generation = 0)
+    {
+        var entity = Game.SpawnEntity(code, new Vec3d(6.5, 1, z));
+        Game.ClientCopy(entity).WatchedAttributes.SetInt("generation", generation);
+        entity.AnimManager.StartAnimation("walk");
+        Game.SetMotion(entity, -0.01, 0);
+        return entity;
     }
 
     public static bool WaitFor(Func<bool> condition, int seconds = 6)

@@ -72,18 +72,10 @@ public class RuleTests
         Core.ConfigClient.AnimalsWhitelist = new() { "game:wolf", "game:drifter" };
         Core.ConfigClient.ToggleDomesticated = false;
         Core.ConfigClient.ToggleLoreMonster = false;
-        void Walk(string code, double z, int generation = 0)
-        {
-            var entity = g.Game.SpawnEntity(code, new Vec3d(7.5, 1, z));
-            g.Game.ClientCopy(entity).WatchedAttributes.SetInt("generation", generation);
-            entity.AnimManager.StartAnimation("walk");
-            g.Game.SetMotion(entity, -0.01, 0);
-        }
-
-        Walk("game:wolf", -6.5);
-        Walk("game:wolf", -2.5, generation: 1);
-        Walk("game:deer", 2.5);
-        Walk("game:drifter", 6.5);
+        g.WalkingAnimal("game:wolf", -6.5);
+        g.WalkingAnimal("game:wolf", -2.5, generation: 1);
+        g.WalkingAnimal("game:deer", 2.5);
+        g.WalkingAnimal("game:drifter", 6.5);
         g.Game.Run(5);
         Assert.NotEmpty(g.Prints);
         Assert.All(g.Prints, p => Assert.Equal(("deer", -7), (p.Texture, (int)Math.Floor(p.Position.Z))));
@@ -201,9 +193,7 @@ public class RuleTests
     public void AnAnimalWhoseTickThrowsIsDroppedFromTheTicks()
     {
         using var g = new ModGame();
-        var wolf = g.Game.SpawnEntity("game:wolf", new Vec3d(6.5, 1, -4.5));
-        wolf.AnimManager.StartAnimation("walk");
-        g.Game.SetMotion(wolf, -0.01, 0);
+        g.WalkingAnimal("game:wolf", -4.5);
         g.Game.Run(1);
         int before = g.Prints.Count;
 

@@ -131,7 +131,6 @@ namespace Vintagestory.StandIn
         }
 
         public void UnregisterGameTickListener(long listenerId) => listeners.RemoveAll(t => t.Id == listenerId);
-        public int TickListenerCount => listeners.Count;
 
         public void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null) => Renderers.Add((renderer, renderStage));
         public void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage) => Renderers.Remove((renderer, renderStage));
@@ -161,7 +160,6 @@ namespace Vintagestory.StandIn
         public void RaiseReloadShader() => ReloadShader?.Invoke();
         public void RaiseReloadTextures() => ReloadTextures?.Invoke();
         internal void RaiseSpawn(Entity entity) => OnEntitySpawn?.Invoke(entity);
-        internal void RaiseLoaded(Entity entity) => OnEntityLoaded?.Invoke(entity);
         internal void RaiseDespawn(Entity entity, EntityDespawnData data) => OnEntityDespawn?.Invoke(entity, data);
         internal void RaiseBlockChanged(BlockPos pos, Block oldBlock) => BlockChanged?.Invoke(pos, oldBlock);
         internal void RaisePlayerJoin(IServerPlayer player) => PlayerJoin?.Invoke(player);
