@@ -83,10 +83,13 @@ namespace components.Footprints
             var blockAccessor = Core.cApi?.World?.BlockAccessor;
             if (pos == null || blockAccessor == null) return null;
 
+            // Unit vectors across and along the heading.
+            float sideX = MathF.Sin(yaw + MathF.PI / 2), sideZ = MathF.Cos(yaw + MathF.PI / 2);
+            float forwardX = MathF.Sin(yaw), forwardZ = MathF.Cos(yaw);
+
             float side = left ? stepOffset : -stepOffset;
-            float sideAngle = yaw + MathF.PI / 2;
-            double x = pos.X + side * MathF.Sin(sideAngle);
-            double z = pos.Z + side * MathF.Cos(sideAngle);
+            double x = pos.X + side * sideX;
+            double z = pos.Z + side * sideZ;
 
             BlockPos ground = FindGround(blockAccessor, x, pos.Y, z);
             if (ground == null) return null;
@@ -98,8 +101,8 @@ namespace components.Footprints
             {
                 for (int cornerL = -1; cornerL <= 1; cornerL += 2)
                 {
-                    double cx = x + cornerW * halfW * MathF.Sin(sideAngle) + cornerL * halfL * MathF.Sin(yaw);
-                    double cz = z + cornerW * halfW * MathF.Cos(sideAngle) + cornerL * halfL * MathF.Cos(yaw);
+                    double cx = x + cornerW * halfW * sideX + cornerL * halfL * forwardX;
+                    double cz = z + cornerW * halfW * sideZ + cornerL * halfL * forwardZ;
                     var under = new BlockPos((int)Math.Floor(cx), ground.Y, (int)Math.Floor(cz));
                     if (!IsSolidTop(blockAccessor.GetBlock(under))) return null;
                 }
