@@ -52,7 +52,7 @@ namespace Vintagestory.StandIn
         internal void SendToClient<T>(ServerPlayer to, string channelName, T message)
         {
             byte[] bytes = Serialize(message);
-            if (to != game.LocalPlayer)
+            if (to != LocalPlayer)
             {
                 to.ReceivedPackets.Add(Deserialize<T>(bytes));
                 return;
@@ -69,6 +69,7 @@ namespace Vintagestory.StandIn
         }
 
         internal List<ServerPlayer> Players => game.Players;
+        internal ServerPlayer LocalPlayer => game.LocalPlayer;
     }
 
     public abstract class Channel
@@ -127,7 +128,7 @@ namespace Vintagestory.StandIn
         public void SendPacket<T>(T message)
         {
             CheckRegistered<T>();
-            network.SendToServer(network.Players[0], Name, message);
+            network.SendToServer(network.LocalPlayer, Name, message);
         }
 
         internal void Receive<T>(T message)
