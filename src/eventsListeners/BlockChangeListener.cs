@@ -37,12 +37,12 @@ namespace Footprints.src.eventsListeners
                 }
             }
             // Case when the current block (pos) is replaced by a tallgrass (or other non-fully solid blocks)..
-            // So there's no more Ground at the same position
+            // The prints in pos stand on the block below it, which must still take them with pos free above
             if (FootprintRenderer.footprintsByBlock.TryGetValue(pos, out var footprintsInNewBlock))
             {
                 foreach (var fp in footprintsInNewBlock.ToList())
                 {
-                    if (Footprint.ShouldSpawnFootprint(pos.UpCopy(), true) == null)
+                    if (Footprint.ShouldSpawnFootprint(pos.DownCopy(), true) == null)
                     {
                         fp.IsExpired = true;
                         FootprintRenderer.RemoveFootprint(fp);

@@ -60,6 +60,7 @@ namespace Vintagestory.API.MathTools
         public int X, Y, Z;
         public BlockPos(int x, int y, int z) { X = x; Y = y; Z = z; }
         public BlockPos UpCopy(int dy = 1) => new(X, Y + dy, Z);
+        public BlockPos DownCopy(int dy = 1) => new(X, Y - dy, Z);
         public bool Equals(BlockPos other) => other != null && X == other.X && Y == other.Y && Z == other.Z;
         public override bool Equals(object obj) => Equals(obj as BlockPos);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z);

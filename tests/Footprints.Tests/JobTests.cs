@@ -225,6 +225,8 @@ public class JobTests
         Assert.Equal(new[] { false, true, true }, prints.Select(p => p.IsExpired));
         Assert.False(FootprintRenderer.footprintsByBlock.ContainsKey(new BlockPos(0, 1, 2)));
 
+        // A block laid on a print is judged by the ground under the print, whatever lies above.
+        g.Game.SetBlock(new BlockPos(0, 2, 1), "game:soil-medium-normal");
         g.Game.SetBlock(new BlockPos(0, 1, 1), "game:soil-medium-normal");
         Assert.True(prints[0].IsExpired);
     }
