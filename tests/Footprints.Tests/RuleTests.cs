@@ -12,7 +12,7 @@ namespace Footprints.Tests;
 public class RuleTests
 {
     [Fact]
-    public void PlayerPrintsFollowTheSwitchesAndStopOnDisconnect()
+    public void PlayerPrintsFollowTheSwitchesAndThePlayersEntity()
     {
         using var g = new ModGame();
         var entity = g.Player.ClientPlayer.Entity;
@@ -37,9 +37,14 @@ public class RuleTests
         g.Walk(1);
         Assert.Equal(2, g.Prints.Count);
 
+        var guest = g.Game.JoinPlayer("Guest", new Vec3d(-3.5, 1, -3.5));
+        g.Game.ReloadPlayer(guest);
+        g.Game.WalkPlayer(guest, 0, 0.8);
+        Assert.Equal(3, g.Prints.Count);
+
         g.Game.Despawn(g.Player.Entity, EnumDespawnReason.Disconnect);
         g.Walk(1);
-        Assert.Equal(2, g.Prints.Count);
+        Assert.Equal(3, g.Prints.Count);
     }
 
     [Fact]

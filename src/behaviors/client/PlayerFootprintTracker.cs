@@ -85,11 +85,9 @@ namespace Footprints.src.behaviors.client
 
         private void OnEntityDespawn(Entity entity, EntityDespawnData reasonData)
         {
-            // Only a disconnect releases a player; other despawn reasons leave its UID in the set.
-            if (reasonData.Reason == EnumDespawnReason.Disconnect)
-            {
-                if (entity is EntityPlayer ep) TryDetachFromPlayer(ep);
-            }
+            // Every despawn releases a player, so the entity that is loaded for it later, as when
+            // it comes back into view range, is hooked again.
+            if (entity is EntityPlayer ep) TryDetachFromPlayer(ep);
         }
 
         private void _OnImpact(double velocity, EntityPlayer player)

@@ -160,6 +160,7 @@ namespace Vintagestory.StandIn
         public void RaiseReloadShader() => ReloadShader?.Invoke();
         public void RaiseReloadTextures() => ReloadTextures?.Invoke();
         internal void RaiseSpawn(Entity entity) => OnEntitySpawn?.Invoke(entity);
+        internal void RaiseLoaded(Entity entity) => OnEntityLoaded?.Invoke(entity);
         internal void RaiseDespawn(Entity entity, EntityDespawnData data) => OnEntityDespawn?.Invoke(entity, data);
         internal void RaiseBlockChanged(BlockPos pos, Block oldBlock) => BlockChanged?.Invoke(pos, oldBlock);
         internal void RaisePlayerJoin(IServerPlayer player) => PlayerJoin?.Invoke(player);

@@ -234,6 +234,25 @@ namespace Vintagestory.StandIn
             Client.Events.RaiseDespawn(client, data);
         }
 
+        /// <summary>
+        /// The player's entity leaves the client's view range and is later loaded there again as a
+        /// new entity.
+        /// </summary>
+        public void ReloadPlayer(ServerPlayer player)
+        {
+            var (server, client) = entities[player.Entity.EntityId];
+            var data = new EntityDespawnData { Reason = EnumDespawnReason.OutOfRange };
+            foreach (var behavior in client.behaviors) behavior.OnEntityDespawn(data);
+            Client.Events.RaiseDespawn(client, data);
+
+            var type = Type("game:player");
+            var loaded = Make(Client, new EntityPlayer { PlayerUID = player.PlayerUID }, type, type.Client.BehaviorsAsJsonObj, server.EntityId, client.Pos.XYZ);
+            entities[server.EntityId] = (server, loaded);
+            player.ClientPlayer.Entity = loaded;
+            foreach (var behavior in loaded.behaviors) behavior.OnEntityLoaded();
+            Client.Events.RaiseLoaded(loaded);
+        }
+
         public void Kill(Entity serverEntity)
         {
             var (server, client) = entities[serverEntity.EntityId];
@@ -333,7 +352,7 @@ namespace Vintagestory.StandIn
         public ClientPlayer(string uid, string name, EntityPlayer entity) { PlayerUID = uid; PlayerName = name; Entity = entity; }
         public string PlayerUID { get; }
         public string PlayerName { get; }
-        public EntityPlayer Entity { get; }
+        public EntityPlayer Entity { get; internal set; }
     }
 
     /// <summary>
