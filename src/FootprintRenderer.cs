@@ -443,7 +443,9 @@ public class FootprintRenderer : IRenderer, IDisposable
 
     public void Dispose()
     {
-        // Nothing is released here while the client is shutting down.
+        // The static block index would outlive this renderer, so it is emptied first; nothing else
+        // is released here while the client is shutting down.
+        footprintsByBlock.Clear();
         if (capi.IsShuttingDown) return;
 
         capi.Event.ReloadShader -= LoadShader;

@@ -38,7 +38,8 @@ namespace Footprints.src.managers
             // so only one loop keeps working.
             footprintCheckCts?.Cancel();
             footprintCheckCts = new CancellationTokenSource();
-            footprintCheckTask = Task.Run(() => FootprintProcessorLoop(footprintCheckCts.Token));
+            var token = footprintCheckCts.Token;
+            footprintCheckTask = Task.Run(() => FootprintProcessorLoop(token));
         }
 
         /// <summary>
@@ -135,7 +136,7 @@ namespace Footprints.src.managers
                 // (double-check before logging)
                 if (Core.cApi?.World?.Calendar != null && !token.IsCancellationRequested)
                     statsLogger.AddCycleSample(totalFootprints, Renderer.GetVisibleFootprintCount(),
-                        processed, invalid, FrameSlices, sw.Elapsed.TotalMilliseconds);
+                        processed, invalid, 1, sw.Elapsed.TotalMilliseconds);
 
                 // The pause is truncated to whole milliseconds; a cancellation here throws up to
                 // the loop.

@@ -69,8 +69,8 @@ namespace Footprints.src.managers
             int slices = frameSlices == 0 ? 1 : frameSlices;
             double visiblePercent = (topPrints > 0) ? (visiblePrints / (double)topPrints * 100.0) : 0;
 
-            // The divisor is the sum of the slices values, which grows by the full slice count
-            // with each sample; ten samples with 16 slices each divide by 160.
+            // The divisor is the sum of the slices values; each sample is one slice, so ten samples
+            // divide by 10.
             var avgSliceTime = totalSliceTimeMs / slices;
             
             int max = Core.ConfigClient.MaxFootprints, maxV = Core.ConfigClient.MaxVisibleFootprints;

@@ -25,7 +25,6 @@ public sealed class ModGame : IDisposable
     /// </summary>
     public ModGame(Action<ModGame> prepare = null)
     {
-        FootprintRenderer.footprintsByBlock.Clear();
         Game = new StandInGame(DataFolder);
         Game.Logger.Echo = false;
         Game.LoadMod(ModFolder);

@@ -51,6 +51,11 @@ namespace Footprints.src.behaviors.client
 
         public void Dispose()
         {
+            capi.Event.OnEntitySpawn -= OnEntitySpawn;
+            capi.Event.OnEntityLoaded -= OnEntityLoaded;
+            capi.Event.OnEntityDespawn -= OnEntityDespawn;
+            capi.Event.UnregisterGameTickListener(statsListenerId);
+
             foreach (var uid in attachedPlayers)
             {
                 try

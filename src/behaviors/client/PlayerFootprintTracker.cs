@@ -29,6 +29,7 @@ namespace Footprints.src.behaviors.client
         /// subscription is skipped if both spawn and load fire for the same player.
         /// </summary>
         private readonly HashSet<string> attachedPlayers = new HashSet<string>();
+        private long statsListenerId;
 
         private const float StepOffset = 0.15f;
         /// <summary>
@@ -64,7 +65,7 @@ namespace Footprints.src.behaviors.client
 
                     lodManager.StartFootprintProcessing(playerEntity, renderer);
 
-                    capi.Event.RegisterGameTickListener(dt =>
+                    statsListenerId = capi.Event.RegisterGameTickListener(dt =>
                     {
                         lodManager.statsLogger.TryLog();
                     }, 1010); // every 1010 ms

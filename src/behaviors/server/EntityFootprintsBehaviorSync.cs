@@ -4,7 +4,7 @@
  * the entity loads or spawns, the behavior hooks the animation manager's start and stop events. A
  * started animation whose code contains a step keyword is recorded, and the flag in the watched
  * attributes is set and marked dirty; the flag is cleared when the last recorded step animation
- * stops. Despawn and death unhook the events.
+ * stops. Despawn and death unhook the events and clear the flag.
  */
 using Footprints.src.Config;
 using System;
@@ -192,6 +192,12 @@ namespace Footprints.src.behaviors.server
             }
 
             activeStepAnims.Clear();
+            if (isMoving)
+            {
+                isMoving = false;
+                entity.WatchedAttributes.SetBool(WA_isMoving, false);
+                entity.WatchedAttributes.MarkPathDirty(WA_isMoving);
+            }
         }
     }
 }
