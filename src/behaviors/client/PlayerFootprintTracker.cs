@@ -134,7 +134,7 @@ namespace Footprints.src.behaviors.client
                 return null;
 
             Vec3d pos = player.Pos.XYZ.Clone();
-            float yaw = (float)player.Pos.Yaw;
+            float yaw = player.Pos.Yaw;
             float yawDeg = yaw * GameMath.RAD2DEG;
 
             Vec3f last = null;
@@ -146,7 +146,7 @@ namespace Footprints.src.behaviors.client
 
             Vec3f prevGrounded = null;
             Vec3f props = null;
-            string playerTexture = Footprints.src.managers.rendering.TexturesManager.GetPlayerTexture(player);
+            string playerTexture = TexturesManager.GetPlayerTexture(player);
             for (int i = 0; i < footprintCount; i++)
             {
                 bool dualLeft = (i == 0) ? baseLeft : !baseLeft;
@@ -155,7 +155,7 @@ namespace Footprints.src.behaviors.client
 
                 if (i == 1)
                 {
-                    int index = Footprints.src.managers.rendering.UVCoordStorage.GetInitTextureIndex(playerTexture, Core.ConfigClient.LowResolution);
+                    int index = UVCoordStorage.GetInitTextureIndex(playerTexture, Core.ConfigClient.LowResolution);
 
                     props = Footprint.GetGroundedPos(pos, yaw, StepOffset, leftNext, playerTexture, index);
 
@@ -182,7 +182,7 @@ namespace Footprints.src.behaviors.client
 
                 else
                 {
-                    int index = Footprints.src.managers.rendering.UVCoordStorage.GetInitTextureIndex(playerTexture, Core.ConfigClient.LowResolution);
+                    int index = UVCoordStorage.GetInitTextureIndex(playerTexture, Core.ConfigClient.LowResolution);
                     prevGrounded = Footprint.GetGroundedPos(pos, yaw, StepOffset, leftNext, playerTexture, index);
 
                     last = renderer.AddFootprint(player, prevGrounded, yawDeg, true, dualLeft, 1f, playerTexture, index, 1f);
