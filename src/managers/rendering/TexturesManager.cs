@@ -124,12 +124,12 @@ namespace Footprints.src.managers.rendering
             }
 
             //iterate through the skin mappings
-            string botSkinModel = player.WatchedAttributes.GetString("skinModel");
-            if (!string.IsNullOrEmpty(botSkinModel))
+            string skinModel = player.WatchedAttributes.GetString("skinModel");
+            if (!string.IsNullOrEmpty(skinModel))
             {
                 foreach (var mapping in PlayerSkinMappings)
                 {
-                    if (botSkinModel.Contains(mapping.Key))
+                    if (skinModel.Contains(mapping.Key))
                         return mapping.Value;
                 }
             }
