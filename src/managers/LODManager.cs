@@ -95,9 +95,6 @@ namespace Footprints.src.managers
             int slice = 0, processedIndex = 0;
             int processedTotal = 0, invalidTotal = 0;
 
-            var world = Core.cApi.World;
-            var playerPos = Player.Pos.XYZ;
-
             while (slice < FrameSlices && processedIndex < totalFootprints)
             {
                 if (token.IsCancellationRequested) break;
